@@ -1,0 +1,5 @@
+// Stand-in for the CraftyCarts mod: the plug-in only checks that this class is there.
+namespace CraftyCartsRemake
+{
+    public class UpgradeCartRepairPatch { }
+}
