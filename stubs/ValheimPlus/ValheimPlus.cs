@@ -1,6 +1,7 @@
 // Stand-in for the ValheimPlus mod: its plug-in and the area repair that the guard restricts.
 using System.Collections.Generic;
 using System.Numerics;
+using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using BepInEx;
@@ -27,12 +28,14 @@ namespace ValheimPlus.GameClasses
 
             private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
             {
+                MethodInfo repair = AccessTools.Method(typeof(Player), nameof(Player.Repair));
+                MethodInfo repairNearby = AccessTools.Method(typeof(Player_UpdatePlacement_Transpiler), nameof(RepairNearby));
                 foreach (CodeInstruction instruction in instructions)
                 {
-                    if (instruction.Calls(AccessTools.Method(typeof(Player), nameof(Player.Repair))))
+                    if (instruction.Calls(repair))
                     {
                         instruction.opcode = OpCodes.Call;
-                        instruction.operand = AccessTools.Method(typeof(Player_UpdatePlacement_Transpiler), nameof(RepairNearby));
+                        instruction.operand = repairNearby;
                     }
                     yield return instruction;
                 }
