@@ -82,7 +82,7 @@ namespace NORTETRA.ValheimCompat
 
         private static MethodInfo FindPlayerRepair(Type playerType)
         {
-            foreach (MethodInfo method in AccessTools.GetDeclaredMethods(playerType).ToArray())
+            foreach (MethodInfo method in AccessTools.GetDeclaredMethods(playerType))
             {
                 if (method.Name != "Repair")
                     continue;
