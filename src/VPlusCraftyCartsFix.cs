@@ -43,14 +43,14 @@ namespace NORTETRA.ValheimCompat
                     return;
                 }
 
-                MethodInfo taggedRepairNearby = AccessTools.Method(areaRepairTranspilerType, "RepairNearby");
+                MethodInfo repairNearby = AccessTools.Method(areaRepairTranspilerType, "RepairNearby");
                 MethodInfo playerRepair = FindPlayerRepair(playerType);
                 _getHoveringPiece = AccessTools.Method(playerType, "GetHoveringPiece");
                 _getSelectedPiece = AccessTools.Method(playerType, "GetSelectedPiece");
                 if (_getSelectedPiece != null)
                     _pieceName = AccessTools.Field(_getSelectedPiece.ReturnType, "m_name");
 
-                if (taggedRepairNearby == null || playerRepair == null || _getHoveringPiece == null || _getSelectedPiece == null || _pieceName == null)
+                if (repairNearby == null || playerRepair == null || _getHoveringPiece == null || _getSelectedPiece == null || _pieceName == null)
                 {
                     Logger.LogError("Could not resolve one or more compatibility targets; no patches applied.");
                     return;
@@ -60,7 +60,7 @@ namespace NORTETRA.ValheimCompat
 
                 var prefix = new HarmonyMethod(typeof(VPlusCraftyCartsFix), nameof(RepairNearbyPrefix));
                 var finalizer = new HarmonyMethod(typeof(VPlusCraftyCartsFix), nameof(RepairNearbyFinalizer));
-                _harmony.CreateProcessor(taggedRepairNearby)
+                _harmony.CreateProcessor(repairNearby)
                     .AddPrefix(prefix)
                     .AddFinalizer(finalizer)
                     .Patch();
